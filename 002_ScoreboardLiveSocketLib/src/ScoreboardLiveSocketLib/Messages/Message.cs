@@ -70,6 +70,9 @@ namespace ScoreboardLiveSocketLib.Messages
                 case Authenticate.MESSAGEID:
                     message = System.Text.Json.JsonSerializer.Deserialize<Authenticate>(container.Payload, options);
                     break;
+                case AuthenticationResult.MESSAGEID:
+                    message = System.Text.Json.JsonSerializer.Deserialize<AuthenticationResult>(container.Payload, options);
+                    break;
                 case CheckCredentials.MESSAGEID:
                     message = System.Text.Json.JsonSerializer.Deserialize<CheckCredentials>(container.Payload, options);
                     break;
