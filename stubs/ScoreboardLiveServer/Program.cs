@@ -33,7 +33,9 @@ namespace ScoreboardLiveServer
 
     public class Server(JsonObject data)
     {
-        private static readonly string[] s_unsigned = ["units", "socket_url", "score"];
+        // Answered whatever the signature: the tournament too, so that a refused device reaches check_credentials
+        // in the client's connect sequence (units, tournament, check_credentials)
+        private static readonly string[] s_unsigned = ["units", "socket_url", "score", "tournament"];
         private readonly object m_lock = new();
         private readonly Dictionary<int, JsonObject> m_matches = [];
         private readonly Dictionary<WebSocket, SemaphoreSlim> m_sockets = [];

@@ -17,6 +17,8 @@ namespace BackEnd.Tests
             return (server, server.Urls.First());
         }
 
+        public static Task Eventually(Func<bool> condition) => Eventually(() => Task.FromResult(condition()));
+
         /// <summary>
         /// Waits until the condition holds, failing after ten seconds
         /// </summary>

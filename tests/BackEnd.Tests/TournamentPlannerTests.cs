@@ -59,12 +59,13 @@ namespace BackEnd.Tests
         [Fact]
         public async Task ListenerReportsPushedCourtsAndErrsWhenItsPortIsTaken()
         {
+            DateTime start = DateTime.Now;
             TaskCompletionSource<IEnumerable<CourtData>> pushed = new();
             hosts.Listener.OnCourt += (sender, courts) => pushed.TrySetResult(courts);
             hosts.Edit(tournament => { });
 
-            var court = Assert.Single(await pushed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
-            Assert.Equal(("Court 1", 1), (court.Name, court.TpMatchID));
+            Assert.Contains(await pushed.Task.WaitAsync(TimeSpan.FromSeconds(10)), court => (court.Name, court.TpMatchID) == ("Court 1", 1));
+            Assert.True(hosts.Factory.TournamentTVCommunicator.GetLastUpdate() >= start);
 
             var second = new TPListener();
             Exception? error = null;

@@ -1,7 +1,6 @@
 using ScoreboardConnectLib.Helpers;
 using ScoreboardLiveApi;
 using ScoreboardLiveSocketLib.Messages;
-using static ScoreboardLiveWebSockets.ErrorEventArgs;
 
 namespace ScoreboardConnectLib.Workers
 {
@@ -11,7 +10,7 @@ namespace ScoreboardConnectLib.Workers
     public class ScoreboardWebsocketCommunicator : Worker
     {
         private static readonly string[] finishedMatchStatus = ["team1won", "team2won"];
-        private readonly ScoreboardLiveWebSockets.ScoreboardWebSocketClient webSocket = new();
+        private readonly ScoreboardLiveSocketLib.ScoreboardWebsocketClient webSocket = new(string.Empty);
 
         public event EventHandler<MatchExtended>? MatchComplete;
 
@@ -33,9 +32,10 @@ namespace ScoreboardConnectLib.Workers
             });
 
             // Register events
-            webSocket.StateChanged += SocketStateChanged;
+            webSocket.Started += (sender, e) => Status = WorkerStatus.Connected;
+            webSocket.Stopped += (sender, e) => Status = WorkerStatus.Disconnected;
             webSocket.MessageReceived += SocketMessageReceived;
-            webSocket.ErrorOccurred += SocketError;
+            webSocket.Error += SocketError;
         }
 
         /// <summary>
@@ -44,31 +44,23 @@ namespace ScoreboardConnectLib.Workers
         /// <param name="url">Url of the websocket</param>
         public void SetSocketURL(string url)
         {
-            if (url == webSocket.Url)
+            if (url == webSocket.ServerAddress && Status != WorkerStatus.Disconnected)
                 return; // no change
 
-            webSocket.Initialize(url);
+            webSocket.ServerAddress = url;
+            Status = WorkerStatus.Pending;
+            webSocket.Start();
         }
 
 
-        private void SocketError(object? sender, ScoreboardLiveWebSockets.ErrorEventArgs e)
+        private void SocketError(object? sender, (string text, Exception error) e)
         {
-            OnWorkerError(new WorkerException("WebSocket error", e.Error));
+            OnWorkerError(new WorkerException("WebSocket error", e.error));
         }
 
-        private void SocketStateChanged(object? sender, ScoreboardLiveWebSockets.StateEventArgs e)
+        private void SocketMessageReceived(object? sender, (Message message, string rawMessage) e)
         {
-            Status = e.State switch
-            {
-                ScoreboardLiveWebSockets.ClientState.Connecting => WorkerStatus.Pending,
-                ScoreboardLiveWebSockets.ClientState.Connected => WorkerStatus.Connected,
-                _ => WorkerStatus.Disconnected,
-            };
-        }
-
-        private void SocketMessageReceived(object? sender, ScoreboardLiveWebSockets.MessageEventArgs e)
-        {
-            if(e.Message is MatchUpdate update && update.Match != null && finishedMatchStatus.Contains(update.Match.Status))
+            if(e.message is MatchUpdate update && update.Match != null && finishedMatchStatus.Contains(update.Match.Status))
                 OnMatchComplete(update.Match);
         }
 

@@ -40,7 +40,7 @@ namespace ScoreboardConnectLib
 
         private void OnStatusChanged(WorkerStatus status)
         {
-            Task.Run(() => StatusChanged?.Invoke(this, status));
+            Task.Run(() => StatusChanged?.Invoke(this, Status)); // the current status: these tasks may run out of order
         }
 
         public event EventHandler<WorkerException>? WorkerError;

@@ -1,5 +1,4 @@
 using ScoreboardConnectLib.Helpers;
-using ScoreboardLiveWebSockets;
 using System;
 using System.Threading.Tasks;
 
