@@ -26,9 +26,6 @@ namespace ScoreboardLiveApi
     {
         [JsonPropertyName("unitId")]
         public int UnitID { get; set; }
-
-        [JsonPropertyName("name")]
-        public string Name { get; set; } = string.Empty;
     }
 
     public class Tournament
