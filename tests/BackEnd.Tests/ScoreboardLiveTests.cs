@@ -101,6 +101,23 @@ namespace BackEnd.Tests
             client.Stop();
         }
 
+        [Fact]
+        public async Task WebsocketThatCannotConnectReportsTheErrorAndStopsWithoutStarting()
+        {
+            var client = new ScoreboardWebsocketClient("ws://127.0.0.1:1/socket");
+            bool started = false;
+            TaskCompletionSource<Exception> error = new();
+            TaskCompletionSource stopped = new();
+            client.Started += (sender, e) => started = true;
+            client.Error += (sender, e) => error.TrySetResult(e.error);
+            client.Stopped += (sender, e) => stopped.TrySetResult();
+            client.Start();
+
+            await stopped.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.False(started);
+            Assert.IsType<System.Net.WebSockets.WebSocketException>(await error.Task);
+        }
+
         private async Task<(ScoreboardWebsocketClient, ChannelReader<Message>)> Connect()
         {
             var client = new ScoreboardWebsocketClient(await m_api.GetSocketURL());

@@ -37,6 +37,18 @@ namespace ScoreboardLiveSocketLib
             {
                 m_socket.ConnectAsync(new Uri(ServerAddress), m_doCancel.Token).ContinueWith(async started =>
                 {
+                    if (!started.IsCompletedSuccessfully)
+                    {
+                        // The connect failed or was cancelled
+                        m_socket?.Dispose();
+                        m_socket = null;
+                        m_doCancel = null;
+                        if (started.IsFaulted)
+                            OnServiceError(started.Exception.InnerException!);
+                        Stopped?.Invoke(this, EventArgs.Empty);
+                        return;
+                    }
+
                     Started?.Invoke(this, EventArgs.Empty);
                     await Receive();
                 });
