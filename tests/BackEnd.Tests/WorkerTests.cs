@@ -52,6 +52,17 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public async Task ApiCommunicatorConnectsWithSettingsChangedWhileItConnects()
+        {
+            var (other, otherUrl) = await StandIns.StartScoreboardServer();
+            var factory = Program.Setup(hosts.LoadSettings());
+            factory.ConfigurationHandler.URL.Value = otherUrl;
+
+            await StandIns.Eventually(() => factory.ApiCommunicator.Status == WorkerStatus.Connected && factory.ApiCommunicator.ApiSetup?.Helper.BaseUrl == otherUrl);
+            await other.StopAsync(new CancellationToken(true));
+        }
+
+        [Fact]
         public async Task ApiCommunicatorReportsTheCourtsOfTheDevicesUnit()
         {
             Assert.Equal(7, m_factory.ApiCommunicator.ApiSetup!.Tournament.TournamentID);

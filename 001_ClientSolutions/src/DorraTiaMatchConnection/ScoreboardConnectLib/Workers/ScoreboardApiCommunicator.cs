@@ -19,6 +19,8 @@ namespace ScoreboardConnectLib.Workers
         private IEnumerable<Court> m_currentCourts = [];
         // When an API request is in progress, don't allow another one
         private bool m_isApiConnecting = false;
+        // Settings that changed while connecting are connected with once that is done
+        private bool m_isConfigChangedWhileConnecting = false;
         private System.Threading.Timer? m_checkConnectionTimer;
         private static readonly int RECONNECT_INTERVAL = 10000; // 10 seconds
         private static readonly int CHECK_CONNECTION_INTERVAL = 30000; // 30 seconds
@@ -155,14 +157,15 @@ namespace ScoreboardConnectLib.Workers
 
             lock (m_lock)
             {
-                if (m_isApiConnecting)
-                {
-                    ConnectLogger.Singleton.Warning("Scoreboard API is busy connecting; cannot connect right now");
-                    return;
-                }
                 m_device = device.DeepCopy();
                 m_url = url;
                 m_tournamentID = tournamentID;
+                if (m_isApiConnecting)
+                {
+                    ConnectLogger.Singleton.Warning("Scoreboard API is busy connecting; connecting with the new settings when done");
+                    m_isConfigChangedWhileConnecting = true;
+                    return;
+                }
             }
 
             // Read-only config changed, reconnect
@@ -238,6 +241,7 @@ namespace ScoreboardConnectLib.Workers
                 if (m_isApiConnecting)
                     return;
                 m_isApiConnecting = true;
+                m_isConfigChangedWhileConnecting = false;
                 ApiSetup = null;
             }
 
@@ -336,14 +340,22 @@ namespace ScoreboardConnectLib.Workers
             lock (m_lock)
             {
                 m_isApiConnecting = false;
-                ApiSetup = new ScoreboardSetup()
-                {
-                    Device = m_device.DeepCopy(),
-                    Helper = api,
-                    Tournament = tournament,
-                    Unit = unit,
-                    SocketUrl = socketURL,
-                };
+                if (!m_isConfigChangedWhileConnecting)
+                    ApiSetup = new ScoreboardSetup()
+                    {
+                        Device = m_device.DeepCopy(),
+                        Helper = api,
+                        Tournament = tournament,
+                        Unit = unit,
+                        SocketUrl = socketURL,
+                    };
+            }
+
+            // The settings changed while connecting; connect again with the new ones
+            if (ApiSetup == null)
+            {
+                await Connect();
+                return;
             }
 
             ConnectLogger.Singleton.Log(ConnectLogger.LogLevels.Info, $"API connected to {api.BaseUrl}");
