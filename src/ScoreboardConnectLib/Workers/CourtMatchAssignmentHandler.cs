@@ -106,18 +106,18 @@ namespace ScoreboardConnectLib.Workers {
         }
 
         private bool CheckMatchDiff(Tournament tournament) {
-            var matched = from c in courts 
+            var undelayedCourts = from c in courts 
                           where c.Match == null ||  c.Match.ID==0 || !IsMatchDelayed( c.Match.ID) 
                           select c;
-            var a = tournament.Courts.Intersect(courts.Select(c => c.Court), courtEqualityComparer)
+            var assignedCourts = tournament.Courts.Intersect(courts.Select(c => c.Court), courtEqualityComparer)
                           .Where(c => c.TpMatchID != 0 && courts.First(nc => nc.Court.ID == c.ID).Court.TpMatchID != c.TpMatchID)
                           .Select(c => new Court(c)).ToList();
 
-            var b = tournament.Courts.Intersect(matched.Select(c => c.Court), courtEqualityComparer)
+            var freedCourts = tournament.Courts.Intersect(undelayedCourts.Select(c => c.Court), courtEqualityComparer)
                           .Where(c => c.TpMatchID == 0 && courts.First(nc => nc.Court.ID == c.ID).Court.TpMatchID != c.TpMatchID)
                           .Select(c => new Court(c)).ToList();
 
-            var diff = a.Concat(b).ToList();
+            var diff = assignedCourts.Concat(freedCourts).ToList();
             courts.RemoveAll(c => diff.Contains(c.Court, courtEqualityComparer));
             courts.AddRange(AssignMatchesToCourts(diff,tournament));
 

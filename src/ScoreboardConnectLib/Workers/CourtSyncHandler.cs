@@ -155,14 +155,14 @@ namespace ScoreboardConnectLib.Workers
 				return;
 			}
 
-			var sbCourt = correlator.GetScoreboardCourtsFromTPCourt(tpCourt);
-			if (!sbCourt.Any())
+			var sbCourts = correlator.GetScoreboardCourtsFromTPCourt(tpCourt);
+			if (!sbCourts.Any())
 			{
 				// Not available in correlations mapping, thus no corresponding court in scoreboard. Ignore.
 				return;
 			}
 
-			foreach (var i in sbCourt)
+			foreach (var i in sbCourts)
 			{
 				if (tpMatch != null)
 				{

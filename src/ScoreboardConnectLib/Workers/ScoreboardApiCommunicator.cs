@@ -138,8 +138,8 @@ namespace ScoreboardConnectLib.Workers
 
                 // Subscribe to any change in values
                 config.Device.Observe(device => TryInitialize(config), true);
-                config.TournamentID.Observe(device => TryInitialize(config), true);
-                config.URL.Observe(device => TryInitialize(config), true);
+                config.TournamentID.Observe(tournamentID => TryInitialize(config), true);
+                config.URL.Observe(url => TryInitialize(config), true);
             });
         }
 
