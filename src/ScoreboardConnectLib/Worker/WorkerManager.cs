@@ -307,7 +307,7 @@ namespace ScoreboardConnectLib
             public required Action<Worker.WorkerStatus> Callback { init; get; }
             public WorkerStatus? LastStatus;
 
-            public bool AllWorkers; // New: controls whether this subscription is type-specific
+            public bool AllWorkers; // Controls whether this subscription is type-specific
         }
 
         private readonly object _worker_lock = new();

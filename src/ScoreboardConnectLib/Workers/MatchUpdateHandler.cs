@@ -51,12 +51,11 @@ namespace ScoreboardConnectLib.Workers
 				return; // Match not from TP, ignore
 
 			var scoreboardApi = Manager.GetWorkerInstance<ScoreboardApiCommunicator>();
-			var sbTournamentInfo = scoreboardApi?.ApiSetup?.Tournament;
-			if (sbTournamentInfo == null)
+			var sbTournament = scoreboardApi?.ApiSetup?.Tournament;
+			if (sbTournament == null)
 			{
 				throw new WorkerException("Could not update match in TP: Scoreboard API not set");
 			}
-			var sbTournament = sbTournamentInfo;
 
 			var (tpMatch, tpDraw, tpEvent) = await GetTPData(tpMatchID);
 
@@ -145,15 +144,15 @@ namespace ScoreboardConnectLib.Workers
 
 			if (sbMatch.Special != null)
 			{
-				if (Special.Retired == (Special)sbMatch.Special)
+				if (Special.Retired == sbMatch.Special)
 				{
 					tpMatch.ScoreStatus = TP.Data.PlayerMatchData.ScoreStatusValue.Retried;
 				}
-				else if ((Special)sbMatch.Special == Special.WalkOver)
+				else if (sbMatch.Special == Special.WalkOver)
 				{
 					tpMatch.ScoreStatus = TP.Data.PlayerMatchData.ScoreStatusValue.WalkOver;
 				}
-				else if ((Special)sbMatch.Special == Special.Disqualified)
+				else if (sbMatch.Special == Special.Disqualified)
 				{
 					tpMatch.ScoreStatus = TP.Data.PlayerMatchData.ScoreStatusValue.DisQualified;
 				}

@@ -316,7 +316,7 @@ namespace ScoreboardConnectLib.Workers
                 ConnectLogger.Singleton.Log(ConnectLogger.LogLevels.Warning, $"Could not verify activation code, make sure settings{Environment.NewLine}are correct.{Environment.NewLine}{Environment.NewLine}{credentialsCheck.Message}");
                 OnWorkerError(new WorkerException($"Could not verify activation code, make sure settings{Environment.NewLine}are correct.{Environment.NewLine}{Environment.NewLine}{credentialsCheck.Message}") { NotifyUser = true, Caption = "Verification error" });
                 return;
-            };
+            }
 
             // Get the websocket URL
             string? socketURL = null;
